@@ -112,7 +112,7 @@ namespace priveRia
         {
             _viewModel = new ViewModel();          
 
-            _canHandler = new CanHandler(CanDevice.TalretorConverterV1);
+            _canHandler = new CanHandler(CanDevice.TALRETOR);
             _flashHandler = new FlashHandler(_canHandler, _viewModel);
             _baudrateHandler = new BaudrateHandler(_canHandler, _viewModel);
             _onlineMonitorService = new OnlineMonitorService(_canHandler, _viewModel);
@@ -191,7 +191,7 @@ namespace priveRia
             ResetFlashProgressIndicator();
             btnCheckOnlineStatus.IsEnabled = true;
             AddItemToListViewDiagnostic($"Check online status completed. {respondedCount} device(s) responded.",
-                respondedCount > 0 ? DiagnosticMessageState.Success : DiagnosticMessageState.Normal);
+                respondedCount > 0 ? DiagnosticMessageState.Positive : DiagnosticMessageState.Neutral);
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -206,7 +206,7 @@ namespace priveRia
         {
             if (!EnsureCanDeviceForBlAppCommands())
             {
-                AddItemToListViewDiagnostic("Check CAN connection. Select a communication device and port.", DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Check CAN connection. Select a communication device and port.", DiagnosticMessageState.Negative);
                 return;
             }
 
@@ -215,7 +215,7 @@ namespace priveRia
                 ResetFlashProgressIndicator();
                 ResetDiagnosticTimestamp();
                 btnCheckOnlineStatus.IsEnabled = false;
-                AddItemToListViewDiagnostic("Sending TesterPresent to all addresses...", DiagnosticMessageState.Normal);
+                AddItemToListViewDiagnostic("Sending TesterPresent to all addresses...", DiagnosticMessageState.Neutral);
                 // The connection is opened on the UI thread before the check, so connection errors
                 // reach the catch below and re-enable the button.
                 _canHandler.StartConnection();
@@ -226,7 +226,7 @@ namespace priveRia
             catch (Exception ex)
             {
                 btnCheckOnlineStatus.IsEnabled = true;
-                AddItemToListViewDiagnostic("Check CAN connection. " + ex.Message, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Check CAN connection. " + ex.Message, DiagnosticMessageState.Negative);
             }
         }
 
@@ -323,11 +323,11 @@ namespace priveRia
         private void AddItemToListViewDiagnostic(string timestamp, string message, DiagnosticMessageState messageState)
         {
             ListViewDiagnosticItem listViewItem = new ListViewDiagnosticItem(timestamp, message, Brushes.Black, Brushes.Black);
-            if (messageState == DiagnosticMessageState.Error)
+            if (messageState == DiagnosticMessageState.Negative)
             {
                 listViewItem.ColorInfo = Brushes.Red;
             }
-            else if (messageState == DiagnosticMessageState.Success)
+            else if (messageState == DiagnosticMessageState.Positive)
             {
                 listViewItem.ColorInfo = Brushes.Green;
             }
@@ -492,7 +492,7 @@ namespace priveRia
                     string selectionError;
                     if (!TryInitializeSelectedCanDevice(out selectionError))
                     {
-                        AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Error);
+                        AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Negative);
                         MessageBox.Show(selectionError, "Communication Selection", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
@@ -503,7 +503,7 @@ namespace priveRia
                         string srecValidationError;
                         if (!TryValidateSelectedSrecFile(out srecValidationError))
                         {
-                            AddItemToListViewDiagnostic(srecValidationError, DiagnosticMessageState.Error);
+                            AddItemToListViewDiagnostic(srecValidationError, DiagnosticMessageState.Negative);
                             MessageBox.Show(srecValidationError, "SREC File", MessageBoxButton.OK, MessageBoxImage.Warning);
                             return;
                         }
@@ -516,7 +516,7 @@ namespace priveRia
                         selectedDevices = _viewModel.GetReadyDevices().ToList();
                         if (selectedDevices.Count == 0)
                         {
-                            AddItemToListViewDiagnostic("There is no active batch device selected for retry.", DiagnosticMessageState.Error);
+                            AddItemToListViewDiagnostic("There is no active batch device selected for retry.", DiagnosticMessageState.Negative);
                             return;
                         }
 
@@ -536,7 +536,7 @@ namespace priveRia
                     }
                     else
                     {
-                        AddItemToListViewDiagnostic("There is no device to flash!", DiagnosticMessageState.Error);
+                        AddItemToListViewDiagnostic("There is no device to flash!", DiagnosticMessageState.Negative);
                     }
                 }
             }
@@ -593,7 +593,7 @@ namespace priveRia
                 // An empty selection leaves no batch active, so IsBatchComplete can never be true
                 // for an empty target list.
                 _isBatchActive = (_batchTargetAddresses.Count > 0);
-                AddItemToListViewDiagnostic("Batch flash started. Target devices: " + FormatAddressList(_batchTargetAddresses), DiagnosticMessageState.Normal);
+                AddItemToListViewDiagnostic("Batch flash started. Target devices: " + FormatAddressList(_batchTargetAddresses), DiagnosticMessageState.Neutral);
             }
             else
             {
@@ -613,12 +613,12 @@ namespace priveRia
 
                 if (outsideBatchDevices.Count > 0)
                 {
-                    AddItemToListViewDiagnostic("Selected device(s) outside active batch were ignored: " + FormatAddressList(outsideBatchDevices.Select(device => device.Address)), DiagnosticMessageState.Normal);
+                    AddItemToListViewDiagnostic("Selected device(s) outside active batch were ignored: " + FormatAddressList(outsideBatchDevices.Select(device => device.Address)), DiagnosticMessageState.Neutral);
                 }
 
                 if (alreadyOkDevices.Count > 0)
                 {
-                    AddItemToListViewDiagnostic("Already OK batch device(s) were skipped: " + FormatAddressList(alreadyOkDevices.Select(device => device.Address)), DiagnosticMessageState.Normal);
+                    AddItemToListViewDiagnostic("Already OK batch device(s) were skipped: " + FormatAddressList(alreadyOkDevices.Select(device => device.Address)), DiagnosticMessageState.Neutral);
                 }
             }
         }
@@ -679,7 +679,7 @@ namespace priveRia
                     device.IsCheckedForFlash = false;
                 }
 
-                AddItemToListViewDiagnostic("All batch devices flashed OK. Jump To APP will be sent automatically.", DiagnosticMessageState.Success);
+                AddItemToListViewDiagnostic("All batch devices flashed OK. Jump To APP will be sent automatically.", DiagnosticMessageState.Positive);
                 RunAutoJumpToAppForCompletedBatch();
                 return;
             }
@@ -720,7 +720,7 @@ namespace priveRia
             string selectionError;
             if (!EnsureCanDeviceForBlAppCommands(out selectionError))
             {
-                AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Negative);
                 MessageBox.Show(selectionError, "Communication Selection", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -735,18 +735,18 @@ namespace priveRia
                 bool success = await Task.Run(() => _flashHandler.SendEcuResetToDevices(devices));
                 if (success)
                 {
-                    AddItemToListViewDiagnostic("Automatic Jump To APP completed for batch devices.", DiagnosticMessageState.Success);
+                    AddItemToListViewDiagnostic("Automatic Jump To APP completed for batch devices.", DiagnosticMessageState.Positive);
                     ResetBatchState();
                 }
                 else
                 {
-                    AddItemToListViewDiagnostic("Automatic Jump To APP failed for one or more batch devices.", DiagnosticMessageState.Error);
+                    AddItemToListViewDiagnostic("Automatic Jump To APP failed for one or more batch devices.", DiagnosticMessageState.Negative);
                     MessageBox.Show("All devices flashed OK, but automatic Jump To APP failed for one or more devices. You can retry with the manual Jump To APP button.", "Jump To APP", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
             {
-                AddItemToListViewDiagnostic("Automatic Jump To APP failed: " + ex.Message, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Automatic Jump To APP failed: " + ex.Message, DiagnosticMessageState.Negative);
                 MessageBox.Show("Automatic Jump To APP failed.\n" + ex.Message, "Jump To APP", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
@@ -843,7 +843,7 @@ namespace priveRia
 
             if (hadBatch && !string.IsNullOrWhiteSpace(message))
             {
-                AddItemToListViewDiagnostic(message, DiagnosticMessageState.Normal);
+                AddItemToListViewDiagnostic(message, DiagnosticMessageState.Neutral);
                 if (showMessage)
                 {
                     MessageBox.Show(message, "Batch Flash", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -938,7 +938,7 @@ namespace priveRia
                 }
 
                 _canHandler.ComportName = comboBox_TalretorV1Serialports.SelectedValue.ToString();
-                _canHandler.Reinitialize(CanDevice.TalretorConverterV1);
+                _canHandler.Reinitialize(CanDevice.TALRETOR);
                 return true;
             }
 
@@ -955,7 +955,7 @@ namespace priveRia
                 // FormatChannelName puts in front of the comma. For example, "51,PCAN_USB 1 (51h)"
                 // gives "51".
                 _canHandler.PcanDeviceName = selectedPcanDevice.Substring(0, 2);
-                _canHandler.Reinitialize(CanDevice.Peak);
+                _canHandler.Reinitialize(CanDevice.PCAN);
                 return true;
             }
 
@@ -968,13 +968,13 @@ namespace priveRia
                 }
 
                 _canHandler.ComportName = comboBox_TalretorV2SerialPorts.SelectedValue.ToString();
-                _canHandler.Reinitialize(CanDevice.TalretorConverterV2);
+                _canHandler.Reinitialize(CanDevice.TALRETOR_STR);
                 return true;
             }
 
             if (_viewModel.IsVectorSelected)
             {
-                _canHandler.Reinitialize(CanDevice.Vector);
+                _canHandler.Reinitialize(CanDevice.VECTOR);
                 return true;
             }
 
@@ -1002,13 +1002,13 @@ namespace priveRia
             string selectionError;
             if (!EnsureCanDeviceForBlAppCommands(out selectionError))
             {
-                AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Negative);
                 return;
             }
 
             if (_viewModel.GetReadyDevices().Count == 0)
             {
-                AddItemToListViewDiagnostic("No device selected for Jump To BL.", DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("No device selected for Jump To BL.", DiagnosticMessageState.Negative);
                 return;
             }
 
@@ -1020,7 +1020,7 @@ namespace priveRia
             }
             catch (Exception ex)
             {
-                AddItemToListViewDiagnostic("Jump To BL failed: " + ex.Message, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Jump To BL failed: " + ex.Message, DiagnosticMessageState.Negative);
             }
             finally
             {
@@ -1051,13 +1051,13 @@ namespace priveRia
             string selectionError;
             if (!EnsureCanDeviceForBlAppCommands(out selectionError))
             {
-                AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Negative);
                 return;
             }
 
             if (_viewModel.GetReadyDevices().Count == 0)
             {
-                AddItemToListViewDiagnostic("No device selected for Jump To APP.", DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("No device selected for Jump To APP.", DiagnosticMessageState.Negative);
                 return;
             }
 
@@ -1069,7 +1069,7 @@ namespace priveRia
             }
             catch (Exception ex)
             {
-                AddItemToListViewDiagnostic("Jump To APP failed: " + ex.Message, DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Jump To APP failed: " + ex.Message, DiagnosticMessageState.Negative);
             }
             finally
             {
@@ -1084,7 +1084,7 @@ namespace priveRia
                 string selectionError;
                 if (!TryInitializeSelectedCanDevice(out selectionError))
                 {
-                    AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Error);
+                    AddItemToListViewDiagnostic(selectionError, DiagnosticMessageState.Negative);
                     MessageBox.Show(selectionError, "Communication Selection", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
@@ -1097,7 +1097,7 @@ namespace priveRia
                 }
                 else
                 {
-                    AddItemToListViewDiagnostic("There is no device selected for baudrate configuration.", DiagnosticMessageState.Error);
+                    AddItemToListViewDiagnostic("There is no device selected for baudrate configuration.", DiagnosticMessageState.Negative);
                 }
             }
             catch(Exception ex)
@@ -1145,7 +1145,7 @@ namespace priveRia
             {
                 StopFooterTimer();
                 _baudrateHandler.StopSwitchBaudrate();
-                AddItemToListViewDiagnostic("Please select a baud rate before configuring the device.", DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Please select a baud rate before configuring the device.", DiagnosticMessageState.Negative);
                 // Enable the write and set config buttons
                 btnSetBaudRate.IsEnabled = true;
                 btnFlash.IsEnabled = true;
@@ -1173,7 +1173,7 @@ namespace priveRia
             {
                 StopFooterTimer();
                 _baudrateHandler.StopSwitchBaudrate();
-                AddItemToListViewDiagnostic("Please select a CAN termination before configuring the device.", DiagnosticMessageState.Error);
+                AddItemToListViewDiagnostic("Please select a CAN termination before configuring the device.", DiagnosticMessageState.Negative);
 
                 btnSetBaudRate.IsEnabled = true;
                 btnFlash.IsEnabled = true;
@@ -1271,30 +1271,51 @@ namespace priveRia
             // Process open file dialog box results 
             if (result == true)
             {
-                srecFilePath = dlg.FileName;
-
-                if (!_flashHandler.ParseFile(srecFilePath))
-                {
-                    MessageBox.Show("SREC FILE ERROR, check srec file!", "Alert", MessageBoxButton.OK, MessageBoxImage.Error);
-                    labelSelectFiles.Background = Brushes.Red;
-                    labelSelectFiles.FontWeight = FontWeights.ExtraBold;
-                    labelSelectFiles.Content = "SREC FILE ERROR, check srec file!";
-                    labelSelectFiles.Foreground = Brushes.White;
-                    return;
-                }
-
-                if (HasActiveIncompleteBatch() && !string.Equals(_activeBatchSrecPath, srecFilePath, StringComparison.OrdinalIgnoreCase))
-                {
-                    CancelActiveBatch("SREC file changed before the active batch was completed. Previous batch cancelled.", true);
-                }
-
-                labelSelectFiles.Background = Brushes.Green;
-                labelSelectFiles.FontWeight = FontWeights.DemiBold;
-                labelSelectFiles.Foreground = Brushes.Black;
-                labelSelectFiles.Content = "Selected File: " + dlg.SafeFileName;
-
-                _flashHandler._srecFilePath = srecFilePath;
+                LoadSrecFile(dlg.FileName);
             }
+        }
+
+        /// <summary>
+        /// A dropped .srec file is taken as if it had been chosen in the file dialog.
+        /// </summary>
+        private void Window_Drop(object sender, DragEventArgs e)
+        {
+            string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            if (files != null && files.Length > 0 && string.Equals(Path.GetExtension(files[0]), ".srec", StringComparison.OrdinalIgnoreCase))
+            {
+                LoadSrecFile(files[0]);
+            }
+        }
+
+        /// <summary>
+        /// Reads the chosen file, shows the result on the file label and hands the path to the
+        /// flash handler.
+        /// </summary>
+        private void LoadSrecFile(string fileName)
+        {
+            srecFilePath = fileName;
+
+            if (!_flashHandler.ParseFile(srecFilePath))
+            {
+                MessageBox.Show("SREC FILE ERROR, check srec file!", "Alert", MessageBoxButton.OK, MessageBoxImage.Error);
+                labelSelectFiles.Background = Brushes.Red;
+                labelSelectFiles.FontWeight = FontWeights.ExtraBold;
+                labelSelectFiles.Content = "SREC FILE ERROR, check srec file!";
+                labelSelectFiles.Foreground = Brushes.White;
+                return;
+            }
+
+            if (HasActiveIncompleteBatch() && !string.Equals(_activeBatchSrecPath, srecFilePath, StringComparison.OrdinalIgnoreCase))
+            {
+                CancelActiveBatch("SREC file changed before the active batch was completed. Previous batch cancelled.", true);
+            }
+
+            labelSelectFiles.Background = Brushes.Green;
+            labelSelectFiles.FontWeight = FontWeights.DemiBold;
+            labelSelectFiles.Foreground = Brushes.Black;
+            labelSelectFiles.Content = "Selected File: " + Path.GetFileName(srecFilePath);
+
+            _flashHandler._srecFilePath = srecFilePath;
         }
 
         private void CbxTalretorSerialPorts_DropDownOpened(object sender, EventArgs e)

@@ -2,7 +2,6 @@ using priveRia.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Documents;
 
 namespace priveRia.File_Operation
 {

@@ -255,23 +255,23 @@ namespace priveRia.Flash
                 // The request is "2702" followed by the key bytes, split into ISO-TP frames of at
                 // most 122 bytes each. Only the last frame waits for the positive reply "026702".
                 var isoTpMessageList = IsoTpUtils.CreateIsoTpMessages(reqId, CanUtils.StringToByteArray("2702" + CanUtils.ByteArrayToString(sendKey)), 122);
-                Message reqMessage = new Message(CanUtils.CreateTalreTorMessage(reqId, ""), TransmitType.FirstFrame, CanUtils.CreateTalreTorMessage(responseId, "300000"));
+                Message reqMessage = new Message(CanUtils.CreateTalreTorMessage(reqId, ""), TransmitType.ResponseNecessary, CanUtils.CreateTalreTorMessage(responseId, "300000"));
                 for (int i = 0; i < isoTpMessageList.Count; i++)
                 {
                     reqMessage.TransmitMessage.HexStringData = CanUtils.ByteArrayToString(isoTpMessageList[i].Data);
                     if (i == isoTpMessageList.Count - 1)
                     {
-                        reqMessage.TransmitType = TransmitType.SingleFrame;
+                        reqMessage.TransmitType = TransmitType.ResponseNecessary;
                         reqMessage.ResponseMessage = CanUtils.CreateTalreTorMessage(responseId, "026702");
                     }
                     else
                     {
-                        reqMessage.TransmitType = TransmitType.ConsecutiveFrame;
+                        reqMessage.TransmitType = TransmitType.ResponseNotNecessary;
                     }
                     TransmitMessage(reqMessage, fireEvent, 1, 5000);
                 }
                 Utils.Utils.logger.Info($"{finishProgrammingInfo}. Profile={FormatSecurityKeyProfile(profile)}");
-                InformProgrammingInfoEventSubscribers(timer.Elapsed, finishProgrammingInfo, DiagnosticMessageState.Succeeded);
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, finishProgrammingInfo, DiagnosticMessageState.Positive);
             }
         }
 
@@ -333,7 +333,7 @@ namespace priveRia.Flash
             // An empty path is only reported here. ParseFile then fails inside the device loop and
             // the device is marked as failed.
             if (string.IsNullOrEmpty(_srecFilePath))
-                InformProgrammingInfoEventSubscribers(timer.Elapsed, "SREC file path is null or empty.", DiagnosticMessageState.Failed);
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, "SREC file path is null or empty.", DiagnosticMessageState.Negative);
 
             if (targetDevices.Count > 0)
             {
@@ -355,7 +355,7 @@ namespace priveRia.Flash
                         }
                     }
 
-                    InformProgrammingInfoEventSubscribers(timer.Elapsed, "Batch Jump To BL failed. Flash upload will not start.", DiagnosticMessageState.Failed);
+                    InformProgrammingInfoEventSubscribers(timer.Elapsed, "Batch Jump To BL failed. Flash upload will not start.", DiagnosticMessageState.Negative);
                 }
             }
 
@@ -533,7 +533,7 @@ namespace priveRia.Flash
                     InformProgrammingInfoEventSubscribers(timer.Elapsed, "Staying in Bootloader");
 
                     Utils.Utils.logger.Info("ECU flashed successfully.");
-                    InformProgrammingInfoEventSubscribers(timer.Elapsed, "ECU Flashed Successfully", DiagnosticMessageState.Succeeded);
+                    InformProgrammingInfoEventSubscribers(timer.Elapsed, "ECU Flashed Successfully", DiagnosticMessageState.Positive);
 
                     device.FlashingStatus = "Green"; // Flashing has been succeeded.
                     succeededDevices.Add(device);
@@ -558,7 +558,7 @@ namespace priveRia.Flash
                     }
                     string displayMessage = GetDisplayExceptionMessage(ex);
                     Utils.Utils.logger.Error(ex, "ECU Flash Sequence Failed.");
-                    InformProgrammingInfoEventSubscribers(timer.Elapsed, "ECU Flash Sequence Failed:" + displayMessage, DiagnosticMessageState.Failed);
+                    InformProgrammingInfoEventSubscribers(timer.Elapsed, "ECU Flash Sequence Failed:" + displayMessage, DiagnosticMessageState.Negative);
                     device.FlashingStatus = "Red"; // Flashing has been failed.
                     failedDevices.Add(device);
                     failureMessages[device.Address] = displayMessage;
@@ -589,7 +589,7 @@ namespace priveRia.Flash
             return ex.Message;
         }
 		
-		private void InformProgrammingInfoEventSubscribers(TimeSpan timestamp, string message, DiagnosticMessageState messageState = DiagnosticMessageState.Info)
+		private void InformProgrammingInfoEventSubscribers(TimeSpan timestamp, string message, DiagnosticMessageState messageState = DiagnosticMessageState.Neutral)
         {
             if (OnProgrammingInfoUpdated != null)
             {
@@ -663,7 +663,7 @@ namespace priveRia.Flash
                         InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Request");
                         TransmitMessage(FlashProtocol.GetDiagnosticSessionControl(reqId, responseId), false, 100);
 
-                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Bootloader ready", DiagnosticMessageState.Succeeded);
+                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Bootloader ready", DiagnosticMessageState.Positive);
                         successCount++;
                     }
                     catch (Exception ex)
@@ -674,7 +674,7 @@ namespace priveRia.Flash
                         {
                             failureMessages[device.Address] = "Jump To BL failed: " + ex.Message;
                         }
-                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Failed: {ex.Message}", DiagnosticMessageState.Failed);
+                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Failed: {ex.Message}", DiagnosticMessageState.Negative);
                     }
                 }
             }
@@ -687,7 +687,7 @@ namespace priveRia.Flash
                 }
             }
 
-            InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL completed. Success: {successCount}, Failed: {failedCount}", failedCount == 0 ? DiagnosticMessageState.Succeeded : successCount > 0 ? DiagnosticMessageState.Info : DiagnosticMessageState.Failed);
+            InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL completed. Success: {successCount}, Failed: {failedCount}", failedCount == 0 ? DiagnosticMessageState.Positive : successCount > 0 ? DiagnosticMessageState.Neutral : DiagnosticMessageState.Negative);
             // True only if every listed device reached the bootloader. An empty list returns false
             // earlier.
             return successCount > 0 && failedCount == 0;
@@ -718,14 +718,14 @@ namespace priveRia.Flash
                         InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Request");
                         TransmitMessage(FlashProtocol.GetDiagnosticSessionControl(reqId, responseId), false, 100);
 
-                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Response received", DiagnosticMessageState.Succeeded);
+                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Response received", DiagnosticMessageState.Positive);
                         successCount++;
                     }
                     catch (Exception ex)
                     {
                         failedCount++;
                         Utils.Utils.logger.Warn(ex, $"SendProgSessionToSelectedDevices failed for address {device.Address}.");
-                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Failed: {ex.Message}", DiagnosticMessageState.Failed);
+                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL - Address {device.Address} - Failed: {ex.Message}", DiagnosticMessageState.Negative);
                     }
                 }
             }
@@ -736,7 +736,7 @@ namespace priveRia.Flash
 
             if (failedCount > 0)
             {
-                InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL completed. Success: {successCount}, Failed: {failedCount}", successCount > 0 ? DiagnosticMessageState.Info : DiagnosticMessageState.Failed);
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To BL completed. Success: {successCount}, Failed: {failedCount}", successCount > 0 ? DiagnosticMessageState.Neutral : DiagnosticMessageState.Negative);
             }
 
             // True if at least one device answered, even when others failed. The summary is shown
@@ -783,14 +783,14 @@ namespace priveRia.Flash
                         // The reset reply is given up to 3 s.
                         TransmitMessage(FlashProtocol.GetEcuReset(reqId, responseId), false, 100, 3000);
 
-                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To APP - Address {device.Address} - Response received", DiagnosticMessageState.Succeeded);
+                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To APP - Address {device.Address} - Response received", DiagnosticMessageState.Positive);
                         successCount++;
                     }
                     catch (Exception ex)
                     {
                         failedCount++;
                         Utils.Utils.logger.Warn(ex, $"SendEcuResetToDevices failed for address {device.Address}.");
-                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To APP - Address {device.Address} - Failed: {ex.Message}", DiagnosticMessageState.Failed);
+                        InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To APP - Address {device.Address} - Failed: {ex.Message}", DiagnosticMessageState.Negative);
                     }
                 }
             }
@@ -801,7 +801,7 @@ namespace priveRia.Flash
 
             if (failedCount > 0)
             {
-                InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To APP completed. Success: {successCount}, Failed: {failedCount}", successCount > 0 ? DiagnosticMessageState.Info : DiagnosticMessageState.Failed);
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Jump To APP completed. Success: {successCount}, Failed: {failedCount}", successCount > 0 ? DiagnosticMessageState.Neutral : DiagnosticMessageState.Negative);
             }
 
             // True only when all devices were reset.
@@ -824,7 +824,7 @@ namespace priveRia.Flash
             {
                 if (informStatus)
                 {
-                    InformProgrammingInfoEventSubscribers(timestamp, "SREC FILE ERROR, check srec file!", DiagnosticMessageState.Failed);
+                    InformProgrammingInfoEventSubscribers(timestamp, "SREC FILE ERROR, check srec file!", DiagnosticMessageState.Negative);
                 }
 
                 return false;
@@ -839,7 +839,7 @@ namespace priveRia.Flash
             {
                 if (informStatus)
                 {
-                    InformProgrammingInfoEventSubscribers(timestamp, "DRIVER.HEX FILE ERROR, check driver.hex file!", DiagnosticMessageState.Failed);
+                    InformProgrammingInfoEventSubscribers(timestamp, "DRIVER.HEX FILE ERROR, check driver.hex file!", DiagnosticMessageState.Negative);
                 }
                 return false;
             }
@@ -985,11 +985,11 @@ namespace priveRia.Flash
                                 // "300001" as its reply. copyCounter then starts over.
                                 if (copyCounter < blockBreakLimit)
                                 {
-                                    requestMessage.TransmitType = TransmitType.ConsecutiveFrame;
+                                    requestMessage.TransmitType = TransmitType.ResponseNotNecessary;
                                 }
                                 else
                                 {
-                                    requestMessage.TransmitType = TransmitType.FirstFrame;
+                                    requestMessage.TransmitType = TransmitType.ResponseNecessary;
                                     requestMessage.ResponseMessage.HexStringData = "300001";
                                     copyCounter = 0;
                                 }
@@ -1013,7 +1013,7 @@ namespace priveRia.Flash
                             // The expected reply is "0476" plus the block counter. It is not
                             // reduced modulo 256 here, unlike the counter sent in the frame.
                             requestMessage.ResponseMessage.HexStringData = "0476" + Convert.ToString(countPackageEcho, 16).PadLeft(2, '0');
-                            requestMessage.TransmitType = TransmitType.FirstFrame;
+                            requestMessage.TransmitType = TransmitType.ResponseNecessary;
                             TransmitMessage(requestMessage, true, 0);
                         }
                         else if (transferDataMaxSize <= 7)
@@ -1023,7 +1023,7 @@ namespace priveRia.Flash
                             requestMessage.TransmitMessage.HexStringData = Convert.ToString(transferDataMaxSize, 16).PadLeft(2, '0') + "36" +
                                 Convert.ToString(countPackageEcho % 256, 16).PadLeft(2, '0') + segment.Packages[countPackageEcho - 1];
                             requestMessage.ResponseMessage.HexStringData = "0476" + Convert.ToString(countPackageEcho, 16).PadLeft(2, '0');
-                            requestMessage.TransmitType = TransmitType.FirstFrame;
+                            requestMessage.TransmitType = TransmitType.ResponseNecessary;
                             TransmitMessage(requestMessage, true, 0);
                         }
 
@@ -1067,22 +1067,22 @@ namespace priveRia.Flash
             List<IsoTpCanMessage> isoTpMessageList = IsoTpUtils.CreateIsoTpMessages(reqId,
                 CanUtils.StringToByteArray("310103040102" + srecFile.KeyString),
                 262);
-            Message reqMessage = new Message(CanUtils.CreateTalreTorMessage(reqId, ""), TransmitType.FirstFrame,
+            Message reqMessage = new Message(CanUtils.CreateTalreTorMessage(reqId, ""), TransmitType.ResponseNecessary,
                 CanUtils.CreateTalreTorMessage(responseId, "300000"));
             for (int i = 0; i < isoTpMessageList.Count; i++)
             {
                 reqMessage.TransmitMessage.HexStringData = CanUtils.ByteArrayToString(isoTpMessageList[i].Data);
-                reqMessage.TransmitType = TransmitType.ConsecutiveFrame;
+                reqMessage.TransmitType = TransmitType.ResponseNotNecessary;
                 if (i == isoTpMessageList.Count - 1)
                 {
-                    reqMessage.TransmitType = TransmitType.SingleFrame;
+                    reqMessage.TransmitType = TransmitType.ResponseNecessary;
                     reqMessage.ResponseMessage = CanUtils.CreateTalreTorMessage(responseId, "057101030400");
                 }
                 // This check comes after the last-frame check. If there is only one frame, it
                 // waits for "300001", not for the routine result.
                 if (i == 0)
                 {
-                    reqMessage.TransmitType = TransmitType.SingleFrame;
+                    reqMessage.TransmitType = TransmitType.ResponseNecessary;
                     reqMessage.ResponseMessage = CanUtils.CreateTalreTorMessage(responseId, "300001");
                 }
 
@@ -1096,7 +1096,7 @@ namespace priveRia.Flash
             // The first 8 hex characters (4 bytes) fill the first frame after its 4 header bytes.
             // The rest is cut into 14-character (7-byte) pieces, one per consecutive frame.
             subPackage.Enqueue(dataPackage.Substring(0, 8));
-            string[] remainData = priveRiaUtils.SplitStringIntoChunks(dataPackage.Substring(8), 14);
+            List<string> remainData = priveRiaUtils.SplitStringIntoChunks(dataPackage.Substring(8), 14);
             foreach (string data in remainData)
             {
                 subPackage.Enqueue(data);
@@ -1141,7 +1141,7 @@ namespace priveRia.Flash
         public void TransmitMessage(Message message, bool fireEvent, int delay, int responseTimeout = RESPONSE_TIMEOUT)
         {
             // No CAN device selected stops every transmit before anything is sent.
-            if (CanHandler == null || CanHandler.Device == CanDevice.None)
+            if (CanHandler == null || CanHandler.Device == CanDevice.NONE)
             {
                 Utils.Utils.logger.Error("Transmit operation unsuccessful. CAN device not available.");
                 throw new Exception("Transmit operation is unsuccessful.");
@@ -1149,7 +1149,7 @@ namespace priveRia.Flash
 
             switch (message.TransmitType)
             {
-                case TransmitType.SingleFrame:
+                case TransmitType.ResponseNecessary:
                     // CurrentMessage is static and is the only thing the receive handler matches
                     // incoming frames against. Set it before sending so a fast reply is not
                     // matched against the previous request.
@@ -1162,7 +1162,7 @@ namespace priveRia.Flash
                     // count as this frame's reply.
                     responseReceivedWaitHandle.Reset();
                     CanHandler.SendCANMessage(message.TransmitMessage);
-                    // Only SingleFrame waits for a reply. A timeout, a negative response or a
+                    // Only ResponseNecessary waits for a reply. A timeout, a negative response or a
                     // closed connection ends in an exception that the caller's catch handles.
                     if (responseReceivedWaitHandle.WaitOne(responseTimeout))
                     {
@@ -1186,9 +1186,9 @@ namespace priveRia.Flash
                         throw new Exception("Transmit operation is unsuccessful.");
                     }
                     break;
-                // ConsecutiveFrame is sent without waiting for any reply; only the optional delay
+                // ResponseNotNecessary is sent without waiting for any reply; only the optional delay
                 // paces it.
-                case TransmitType.ConsecutiveFrame:
+                case TransmitType.ResponseNotNecessary:
                     CanHandler.SendCANMessage(message.TransmitMessage);
                     if (fireEvent && OnCANMessageTransmitted != null)
                     {
@@ -1214,7 +1214,7 @@ namespace priveRia.Flash
             HandleTalreTorMessage(canMsg);
         }
 
-        private static RequesType reqType = RequesType.SingleFrame;
+        private static RequesType reqType = RequesType.None;
         private int count1 = 0;
 
         private void HandleTalreTorMessage(TALRETORMessage message)
@@ -1227,7 +1227,7 @@ namespace priveRia.Flash
             MessageType msgType = TransportProtocol.GetMessageType(message);
             switch (msgType)
             {
-                case MessageType.SingleFrame:
+                case MessageType.Single:
                     if (message.id == CurrentMessage.ResponseMessage.id &&
                         message.data.Length >= 4 &&
                         message.data[0] == 0x03 &&
@@ -1285,7 +1285,7 @@ namespace priveRia.Flash
 
                     break;
 
-                case MessageType.FirstFrame:
+                case MessageType.First:
                     if (IsBootVersionDidProbe(CurrentMessage) &&
                         IsBootVersionDidPositiveFirstFrame(message, CurrentMessage.ResponseMessage.id))
                     {
@@ -1294,7 +1294,7 @@ namespace priveRia.Flash
                         // so the following consecutive frames are not taken as seed or version
                         // data.
                         _bootVersionDidProbeFirstFrameReceived = true;
-                        reqType = RequesType.SingleFrame;
+                        reqType = RequesType.None;
                         responseReceivedWaitHandle.Set();
                         break;
                     }
@@ -1321,7 +1321,7 @@ namespace priveRia.Flash
                                 }
                             }
                             break;
-                        case RequesType.readVersino:
+                        case RequesType.ReadVersion:
                             {
                                 Utils.Utils.logger.Debug($"ReadVersion FF candidate. id=0x{message.id:X8}, expected=0x{CurrentMessage.ResponseMessage.id:X8}, data={BitConverter.ToString(message.data)}");
                                 if (message.id == CurrentMessage.ResponseMessage.id &&
@@ -1358,7 +1358,7 @@ namespace priveRia.Flash
 
                     break;
 
-                case MessageType.ConsecutiveFrame:
+                case MessageType.Consecutive:
                     switch (reqType)
                     {
                         case RequesType.ReadSeed:
@@ -1384,12 +1384,12 @@ namespace priveRia.Flash
                                     }
                                     // The wait is released only after the last seed frame, so the
                                     // key is computed from a complete seed.
-                                    reqType = RequesType.SingleFrame;
+                                    reqType = RequesType.None;
                                     responseReceivedWaitHandle.Set();
                                 }
                             }
                             break;
-                        case RequesType.readVersino:
+                        case RequesType.ReadVersion:
                             {
                                 if (message.id != CurrentMessage.ResponseMessage.id)
                                 {
@@ -1418,7 +1418,7 @@ namespace priveRia.Flash
                                         }
                                     }
                                     Utils.Utils.logger.Debug($"ReadVersion CF22 accepted. data={BitConverter.ToString(message.data)}; completed={BitConverter.ToString(versionInfo)}");
-                                    reqType = RequesType.SingleFrame;
+                                    reqType = RequesType.None;
                                     responseReceivedWaitHandle.Set();
                                     // The version is complete only after CF 0x22. Only here is the
                                     // separate event set that FlashWorker waits on.
@@ -1433,7 +1433,7 @@ namespace priveRia.Flash
                     }
                     break;
 
-                case MessageType.FlowControllFrame:
+                case MessageType.Flow:
                     {
                         // A flow-control reply counts if it matches the expected response message
                         // (the 0x00 and 0x03 arguments to Equals).

@@ -137,9 +137,9 @@ namespace priveRia.SetBaudrateOnDevice
             if (selectedMuxDevices.Count == 0)
             {
                 Utils.Utils.logger.Warn("SwitchBaudrateWorker started with empty selected device list.");
-                InformProgrammingInfoEventSubscribers(timer.Elapsed, "No device selected for baudrate configuration.", DiagnosticMessageState.Failure);
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, "No device selected for baudrate configuration.", DiagnosticMessageState.Negative);
                 InformUploadFinishedEventSubscribers(true);
-                InformProgrammingInfoEventSubscribers(timer.Elapsed, "Stopped", DiagnosticMessageState.Other);
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, "Stopped", DiagnosticMessageState.Neutral);
                 CanHandler.StopConnection();
                 return;
             }
@@ -202,7 +202,7 @@ namespace priveRia.SetBaudrateOnDevice
 
                     var keyMessage = new Message(
                         CanUtils.CreateTalreTorMessage(reqId, ""),
-                        TransmitType.NotNecessary,
+                        TransmitType.ResponseNotNecessary,
                         CanUtils.CreateTalreTorMessage(resId, "300000"));
 
                     // The key is sent as ISO-TP frames. The middle frames need no reply, and only
@@ -270,7 +270,7 @@ namespace priveRia.SetBaudrateOnDevice
                     TransmitMessage(keyMessage, fireEvent: true, delay: 10);
 
                     _viewModel.MuxDevices[muxDevice.Address - 1].FlashingStatus = "Green";
-                    InformProgrammingInfoEventSubscribers(timer.Elapsed, $"ECU CAN Baudrate/CAN Termination Changed Successfully (Address {muxDevice.Address})", DiagnosticMessageState.Success);
+                    InformProgrammingInfoEventSubscribers(timer.Elapsed, $"ECU CAN Baudrate/CAN Termination Changed Successfully (Address {muxDevice.Address})", DiagnosticMessageState.Positive);
                     successCount++;
                     Utils.Utils.logger.Info($"Baudrate device completed successfully. Address={muxDevice.Address}");
                     InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Stop Communication (Address {muxDevice.Address})");
@@ -283,7 +283,7 @@ namespace priveRia.SetBaudrateOnDevice
                     failureCount++;
                     failedAddresses.Add(muxDevice.Address);
                     Utils.Utils.logger.Error(exc, $"Baudrate sequence failed. Address={muxDevice.Address}, RequestId=0x{reqId:X8}, ResponseId=0x{resId:X8}");
-                    InformProgrammingInfoEventSubscribers(timer.Elapsed, $"ECU Baudrate Changed Sequence Failed (Address {muxDevice.Address}): {exc.Message}", DiagnosticMessageState.Failure);
+                    InformProgrammingInfoEventSubscribers(timer.Elapsed, $"ECU Baudrate Changed Sequence Failed (Address {muxDevice.Address}): {exc.Message}", DiagnosticMessageState.Negative);
 
                     _viewModel.MuxDevices[muxDevice.Address - 1].FlashingStatus = "Red";
 
@@ -304,15 +304,15 @@ namespace priveRia.SetBaudrateOnDevice
             }
 
             Utils.Utils.logger.Info($"Baudrate batch finished. Success={successCount}, Failed={failureCount}, FailedAddresses=[{string.Join(",", failedAddresses)}]");
-            InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Baudrate configuration completed. Success: {successCount}, Failed: {failureCount}", anyFailed ? DiagnosticMessageState.Failure : DiagnosticMessageState.Success);
+            InformProgrammingInfoEventSubscribers(timer.Elapsed, $"Baudrate configuration completed. Success: {successCount}, Failed: {failureCount}", anyFailed ? DiagnosticMessageState.Negative : DiagnosticMessageState.Positive);
 
             InformUploadFinishedEventSubscribers(anyFailed);
-            InformProgrammingInfoEventSubscribers(timer.Elapsed, "Stopped", DiagnosticMessageState.Other);
+            InformProgrammingInfoEventSubscribers(timer.Elapsed, "Stopped", DiagnosticMessageState.Neutral);
 
             CanHandler.StopConnection();
         }
 
-        private void InformProgrammingInfoEventSubscribers(TimeSpan timestamp, string message, DiagnosticMessageState messageState = DiagnosticMessageState.Other)
+        private void InformProgrammingInfoEventSubscribers(TimeSpan timestamp, string message, DiagnosticMessageState messageState = DiagnosticMessageState.Neutral)
         {
             if (OnBaudrateSwitchInfoUpdated != null)
             {
@@ -352,7 +352,7 @@ namespace priveRia.SetBaudrateOnDevice
         /// </summary>
         public void TransmitMessage(Message message, bool fireEvent, int delay, int responseTimeout = RESPONSE_TIMEOUT)
         {
-            if (CanHandler == null || CanHandler.Device == CanDevice.None)
+            if (CanHandler == null || CanHandler.Device == CanDevice.NONE)
             {
                 Utils.Utils.logger.Error("Transmit failed because CAN handler/device is not initialized.");
                 throw new Exception("Transmit operation is unsuccessful. CAN handler/device is not initialized.");
@@ -390,7 +390,7 @@ namespace priveRia.SetBaudrateOnDevice
                         throw new Exception("Transmit operation is unsuccessful.");
                     }
                     break;
-                case TransmitType.NotNecessary:
+                case TransmitType.ResponseNotNecessary:
                     Utils.Utils.logger.Debug($"TX(ResponseNotNecessary) Id=0x{message.TransmitMessage.id:X8} Data={message.TransmitMessage.HexStringData}");
                     CanHandler.SendCANMessage(message.TransmitMessage);
 
@@ -565,7 +565,7 @@ namespace priveRia.SetBaudrateOnDevice
                             break;
                     }
                     break;
-                case MessageType.FlowControl:
+                case MessageType.Flow:
                     // A flow-control frame counts as the reply only when it matches the expected
                     // response under the given positive and flow-control frame types.
                     if (message.Equals(CurrentMessage.ResponseMessage, (byte)DiagnosticFrameType.Positive, (byte)DiagnosticFrameType.FlowControl))

@@ -49,11 +49,12 @@ namespace priveRia.Communication
         }
 
         /// <summary>
-        /// Creates a fresh driver for the selected device and subscribes to its receive event. With
-        /// NONE nothing opens and sends are dropped.
+        /// Closes a connection still open for the selected device, then creates a fresh driver and
+        /// subscribes to its receive event. With NONE nothing opens and sends are dropped.
         /// </summary>
         public void StartConnection()
         {
+            StopConnection();
             switch (Device)
             {
                 case CanDevice.TALRETOR:

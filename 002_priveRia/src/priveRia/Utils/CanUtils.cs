@@ -71,6 +71,16 @@ namespace priveRia.Utils
             return Convert.ToUInt32(messageId, 2);
         }
         /// <summary>
+        /// Bits per second of a flashing baudrate: "50K" gives 50000 and "1M" gives 1000000.
+        /// </summary>
+        public static uint GetBitrate(string baudrate)
+        {
+            return baudrate.EndsWith("M")
+                ? uint.Parse(baudrate.TrimEnd('M')) * 1000000
+                : uint.Parse(baudrate.TrimEnd('K')) * 1000;
+        }
+
+        /// <summary>
         /// Setting HexStringData also fills data and binaryData.
         /// </summary>
         public static TALRETORMessage CreateTalreTorMessage(uint messId, string hexData)
