@@ -49,7 +49,7 @@ namespace priveRia.Stubs
         }
 
         /// <summary>
-        /// The key the seed/key library stand-in computes from a seed.
+        /// The key the seed/key library stand-in computes from a 16-byte seed.
         /// </summary>
         public static byte[] ComputeKey(byte[] seed)
         {

@@ -76,12 +76,15 @@ namespace priveRia.Tests
         }
 
         /// <summary>
-        /// Waits for the "Stopped" line that ends a flash or a baudrate switch.
+        /// Waits for the "Stopped" line that ends a flash or a baudrate switch, and for the worker
+        /// to close the connection.
         /// </summary>
         public void WaitStopped()
         {
             if (!_stopped.Wait(60000))
                 throw new TimeoutException("No Stopped line: " + string.Join(" | ", Lines.Select(line => line.Message)));
+            // BaudrateHandler closes the connection just after its Stopped line.
+            Thread.Sleep(200);
         }
 
         private void Add(ProgrammingInfo info)
