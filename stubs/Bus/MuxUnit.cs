@@ -53,7 +53,7 @@ namespace priveRia.Stubs
         /// </summary>
         public static byte[] ComputeKey(byte[] seed)
         {
-            return seed.Select((b, i) => (byte)(b ^ seed[(i + 1) % seed.Length] ^ (0x5A + i))).ToArray();
+            return seed.Select((b, i) => (byte)((b ^ (0x5A + i)) + seed[(i + 1) % seed.Length])).ToArray();
         }
 
         public void Dispose()
