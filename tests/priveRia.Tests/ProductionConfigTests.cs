@@ -3,6 +3,7 @@ using System.IO;
 using priveRia.Communication;
 using priveRia.Flash;
 using priveRia.Production;
+using priveRia.Utils;
 using Xunit;
 
 namespace priveRia.Tests
@@ -45,6 +46,21 @@ namespace priveRia.Tests
                 Assert.Equal("ADRES 3: BOOT VERSIYONU HATALIDIR TEKRAR YUKLEME YAPIN", messages[3]);
                 Assert.Null(rig.Units[3].ConfigByte);
             }
+        }
+
+        [Theory]
+        [InlineData(0x0CFFFCE1u, "036EF1A0", UdsStepStatus.Success, null)]
+        [InlineData(0x0CFFFCE1u, "037F2735", UdsStepStatus.NegativeResponse, (byte)0x35)]
+        [InlineData(0x0CFFFCE1u, "037F2E78", UdsStepStatus.UnexpectedResponse, null)]
+        [InlineData(0x0CFFFCE2u, "036EF1A0", UdsStepStatus.UnexpectedResponse, null)]
+        public void SingleFrameReplyIsMatchedByIdThenNegativeCodeThenData(uint id, string data, UdsStepStatus status, byte? code)
+        {
+            var expected = CanUtils.CreateTalreTorMessage(0x0CFFFCE1, "036EF1A0");
+
+            UdsStepResult result = UdsResponseMatcher.MatchSingleFrame(CanUtils.CreateTalreTorMessage(id, data), expected);
+
+            Assert.Equal(status, result.Status);
+            Assert.Equal(code, result.NegativeResponseCode);
         }
 
         [Theory]
