@@ -178,8 +178,8 @@ namespace priveRia
         }
 
         /// <summary>
-        /// This can arrive from the task started by the check button. Every call touches WPF
-        /// controls directly.
+        /// OnlineMonitorService raises this through the dispatcher, so it runs on the UI thread even
+        /// though the check itself runs on a thread-pool task.
         /// </summary>
         private void OnlineMonitorService_CheckCompleted(int respondedCount)
         {

@@ -34,6 +34,9 @@ namespace priveRia.Stubs
         /// <summary>An older bootloader answers DID 03FF with 7F 22 11.</summary>
         public bool OlderBootloader { get; set; }
 
+        /// <summary>A transfer block with this counter is refused with 7F 36 72 and not stored.</summary>
+        public int FailedBlock { get; set; }
+
         public byte Session { get; private set; } = 0x01;
         public byte? ConfigByte { get; private set; }
         public int ResetCount { get; private set; }
@@ -136,6 +139,11 @@ namespace priveRia.Stubs
                     Reply(0x74, 0x20, 0x00, 0x7A);
                     break;
                 case 0x36:
+                    if (request[1] == FailedBlock)
+                    {
+                        Reply(0x7F, 0x36, 0x72);
+                        break;
+                    }
                     if (_download == null || request[1] != _expectedBlock)
                     {
                         Reply(0x7F, 0x36, 0x73);

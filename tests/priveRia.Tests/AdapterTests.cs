@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.ComponentModel;
 using priveRia.Communication;
 using priveRia.Flash;
+using priveRia.Model;
 using Xunit;
 
 namespace priveRia.Tests
@@ -28,6 +31,19 @@ namespace priveRia.Tests
                 if (rig.Converter != null)
                     Assert.Equal(500u, rig.Converter.BitrateKbit);
             }
+        }
+
+        [Fact]
+        public void AdapterSetInCodeIsAnnouncedToTheWindowBindings()
+        {
+            var viewModel = new ViewModel();
+            var changed = new List<string>();
+            // WPF bindings listen through INotifyPropertyChanged.
+            ((INotifyPropertyChanged)viewModel).PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            viewModel.IsVectorSelected = true;
+
+            Assert.Equal(new[] { "IsVectorSelected" }, changed);
         }
     }
 }

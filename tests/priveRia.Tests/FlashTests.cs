@@ -87,6 +87,22 @@ namespace priveRia.Tests
         }
 
         [Fact]
+        public void BlockRefusedByUnitFailsItWithoutTransferExit()
+        {
+            using (var rig = new Rig(CanDevice.PCAN, 1))
+            {
+                rig.Units[1].FailedBlock = 2;
+                rig.FlashHandler._srecFilePath = TestFiles.Srec(TestFiles.Data(300), AppAddress, Signature);
+                rig.FlashHandler.StartFlash();
+                rig.WaitStopped();
+
+                Assert.Equal("Red", rig.Device(1).FlashingStatus);
+                Assert.Equal("Negative response: service=0x36, NRC=0x72", rig.Finished.FailureMessages[1]);
+                Assert.False(rig.Units[1].Memory.ContainsKey(AppAddress));
+            }
+        }
+
+        [Fact]
         public void OlderBootloaderGetsDefaultProfileAndUnsignedUpload()
         {
             byte[] data = TestFiles.Data(125);

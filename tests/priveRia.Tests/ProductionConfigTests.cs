@@ -63,6 +63,16 @@ namespace priveRia.Tests
             Assert.Equal(code, result.NegativeResponseCode);
         }
 
+        [Fact]
+        public void FrameEqualToAnExpectedFlowControlIsMatchedWithinItsEightBytes()
+        {
+            var flowControl = CanUtils.CreateTalreTorMessage(0x0CFFFCE1, "300001");
+
+            UdsStepResult result = UdsResponseMatcher.MatchSingleFrame(CanUtils.CreateTalreTorMessage(0x0CFFFCE1, "300001"), flowControl);
+
+            Assert.Equal(UdsStepStatus.Success, result.Status);
+        }
+
         [Theory]
         [InlineData("config.txt", GoodConfig, "Config file extension must be .xml.")]
         [InlineData("config.xml", "<ProductionConfig>", "Config file is not a valid XML document.")]

@@ -53,6 +53,8 @@ namespace priveRia.Tests
                 byte[] record = new[] { (byte)(offset >> 8), (byte)offset, (byte)0 }.Concat(DriverData.Skip(offset).Take(16)).ToArray();
                 text.AppendLine(":" + Record(16, record, 1));
             }
+            // A start linear address record, as linkers put at the end, carries no data.
+            text.AppendLine(":0400000520000010C7");
             text.AppendLine(":00000001FF");
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "driver.hex"), text.ToString());
         }

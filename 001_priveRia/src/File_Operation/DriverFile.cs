@@ -29,14 +29,14 @@ namespace priveRia.File_Operation
 
             try
             {
-                StreamReader reader = new StreamReader(this.Filename);
+                using StreamReader reader = new StreamReader(this.Filename);
                 string line = "";
 
                 while ((line = reader.ReadLine()) != null)
                 {
-                    // End-of-file (01) and extended linear address (04) records are skipped, so
-                    // only the 16-bit address field is kept per line.
-                    if (!line.Substring(7, 2).Equals("01") && !line.Substring(7, 2).Equals("04"))
+                    // Only data (00) records are kept. End-of-file, address and start address
+                    // records are skipped, so only the 16-bit address field is kept per line.
+                    if (line.Substring(7, 2).Equals("00"))
                     {
                         // Byte count comes from the line length: minus ':', count, address, type
                         // and checksum characters, halved.

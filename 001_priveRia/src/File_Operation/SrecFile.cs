@@ -31,7 +31,7 @@ namespace priveRia.File_Operation
             try
             {
                 
-                StreamReader reader = new StreamReader(this.Filename);
+                using StreamReader reader = new StreamReader(this.Filename);
                 string line = "";
                 while ((line = reader.ReadLine()) != null)
                 {

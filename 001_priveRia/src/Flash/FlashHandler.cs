@@ -1035,9 +1035,10 @@ namespace priveRia.Flash
                 }
                 catch (Exception ex)
                 {
-                    // An exception inside the block loop is written only to the console. Transfer
-                    // exit is still sent for the segment.
+                    // An exception inside the block loop is written to the console and passed on,
+                    // so the unit fails without transfer exit or checksum.
                     Console.WriteLine($"Ex : {ex.Message}");
+                    throw;
                 }
 
                 // Send Transfer Exit.

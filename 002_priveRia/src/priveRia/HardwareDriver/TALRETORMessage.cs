@@ -86,14 +86,14 @@ namespace priveRia.HardwareDriver
         public bool EqualsFlash(object obj)
         {
             // The argument must be an TALRETORMessage. Compares dlc and id, then the argument's length
-            // byte plus that many data bytes: "026702" checks 3 bytes.
+            // byte plus that many data bytes, at most dlc bytes: "026702" checks 3 bytes.
             TALRETORMessage obj2 = obj as TALRETORMessage;
             if (obj2.dlc != dlc)
                 return false;
             else if (obj2.id != id)
                 return false;
 
-            for (var i = 0; i < obj2.data[0] + 1; i++)
+            for (var i = 0; i < Math.Min(obj2.data[0] + 1, obj2.dlc); i++)
             {
                 if (obj2.data[i] != data[i])
                     return false;
@@ -140,7 +140,7 @@ namespace priveRia.HardwareDriver
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(id, dlc);
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 
 namespace priveRia.Model
 {
-    public class ViewModel
+    public class ViewModel : INotifyPropertyChanged
     {
         private bool _isPcanSelected;
         private bool _isVectorSelected;

@@ -79,12 +79,12 @@ namespace priveRia.Production
         }
 
         /// <summary>
-        /// Reads only the first direct child with this name; a missing element gives an empty
-        /// string.
+        /// Reads only the first direct child with this name, in the root's namespace; a missing
+        /// element gives an empty string.
         /// </summary>
         private static string ReadOptional(XElement root, string elementName)
         {
-            return root.Element(elementName)?.Value?.Trim() ?? string.Empty;
+            return root.Element(root.Name.Namespace + elementName)?.Value?.Trim() ?? string.Empty;
         }
 
         private static int ReadRequiredInt(XElement root, string elementName, int min, int max)
