@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using priveRia.Communication;
 using priveRia.Flash;
@@ -83,8 +84,9 @@ namespace priveRia.Tests
         {
             if (!_stopped.Wait(60000))
                 throw new TimeoutException("No Stopped line: " + string.Join(" | ", Lines.Select(line => line.Message)));
-            // BaudrateHandler closes the connection just after its Stopped line.
-            Thread.Sleep(200);
+            // BaudrateHandler closes the connection just after its Stopped line, on its worker.
+            var worker = typeof(BaudrateHandler).GetField("setBaudrateThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(BaudrateHandler) as Thread;
+            worker?.Join();
         }
 
         private void Add(ProgrammingInfo info)
