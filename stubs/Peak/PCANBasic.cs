@@ -1,6 +1,6 @@
 // Stand-in for PEAK's PCAN-Basic library and its .NET wrapper (Windows only, not served): the
 // members that MainWindow and PcanDriver call. PCAN_USBBUS1 is the one available channel, and it
-// is wired to the virtual CAN bus. The enums and structs already in 002/Peak/Can/Basic complete it.
+// is wired to the virtual CAN bus. The enums and structs beside it in this folder complete it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
