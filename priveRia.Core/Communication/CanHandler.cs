@@ -93,7 +93,7 @@ namespace priveRia.Communication
                 case CanDevice.TALRETOR:
                     if (talreTorConverterDriver != null)
                     {
-                        talreTorConverterDriver.Uninitalize();
+                        talreTorConverterDriver.Uninitialize();
                         // Removing with a new delegate instance works because delegates compare
                         // equal by target and method.
                         talreTorConverterDriver.OnReceiveTalreTorMessage -= new talreTorConverterDriver.TalreTorMessReceiveHandler(TalretorMessage_Received);
@@ -103,7 +103,7 @@ namespace priveRia.Communication
                 case CanDevice.TALRETOR_STR:
                     if (talreTorConverterStringDriver != null)
                     {
-                        talreTorConverterStringDriver.Uninitalize();
+                        talreTorConverterStringDriver.Uninitialize();
                         talreTorConverterStringDriver.OnReceiveTalreTorMessage -= new talreTorConverterStringDriver.TalreTorMessReceiveHandler(TalretorStringMessage_Received);
                         talreTorConverterStringDriver = null;
                     }

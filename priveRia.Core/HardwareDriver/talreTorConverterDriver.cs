@@ -65,7 +65,7 @@ namespace priveRia.HardwareDriver
             }
         }
 
-        public void Uninitalize()
+        public void Uninitialize()
         {
             _isRunning = false;
             _readThread.Join();

@@ -52,7 +52,7 @@ namespace priveRia.HardwareDriver
             }
         }
 
-        public void Uninitalize()
+        public void Uninitialize()
         {
             _isRunning = false;
             _readThread.Join();
