@@ -103,12 +103,12 @@ namespace priveRia
         {
             InitializeComponent();
 
-            Initalize();
+            Initialize();
 
             this.DataContext = _viewModel;
         }
 
-        private void Initalize()
+        private void Initialize()
         {
             _viewModel = new ViewModel();          
 
@@ -139,7 +139,7 @@ namespace priveRia
             // which maps index 0 to 4 onto 50K through 1M.
             comboBox_FlashingBaudrate.SelectedIndex = 3; // default selection is 500 Kbps
             EnsureBaudrateToolDefaults();
-            BaudrateEnability(false);
+            ChangeVisibilityOfBaudrateTools(false);
         }
 
         private string FormatChannelName(ushort handle)
@@ -1468,7 +1468,7 @@ namespace priveRia
             {
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    BaudrateEnability(true);
+                    ChangeVisibilityOfBaudrateTools(true);
                     BrushConverter bc = new BrushConverter();
                     this.Background = (System.Windows.Media.Brush)bc.ConvertFrom("#FFDDEEFF");
                 }));
@@ -1478,7 +1478,7 @@ namespace priveRia
         /// <summary>
         /// The tools are Hidden, not Collapsed, so the grid layout stays the same.
         /// </summary>
-        private void BaudrateEnability(bool isVisible)
+        private void ChangeVisibilityOfBaudrateTools(bool isVisible)
         {
             if (isVisible)
             {
