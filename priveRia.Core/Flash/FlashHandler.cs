@@ -909,7 +909,7 @@ namespace priveRia.Flash
                 // leftOverByte = 2.
                 int blockCount = segment.DataLength / FlashProtocol.MaxLastPackageSize + 1;
                 int blockBreakLimit = 17;
-                var intialValue = 0;
+                var sequenceNumber = 0;
                 var copyCounter = 0;
                 var countPackageEcho = 1;
                 int leftOverByte = 0;
@@ -977,10 +977,10 @@ namespace priveRia.Flash
                             while (subPackage.Count > 1)
                             {
                                 ++copyCounter;
-                                ++intialValue;
+                                ++sequenceNumber;
                                 // The consecutive-frame sequence nibble runs 1..15 and then wraps
                                 // to 0, as ISO-TP requires.
-                                if (intialValue == 16) intialValue = 0;
+                                if (sequenceNumber == 16) sequenceNumber = 0;
                                 // After every 17 consecutive frames the next frame expects
                                 // "300001" as its reply. copyCounter then starts over.
                                 if (copyCounter < blockBreakLimit)
@@ -993,7 +993,7 @@ namespace priveRia.Flash
                                     requestMessage.ResponseMessage.HexStringData = "300001";
                                     copyCounter = 0;
                                 }
-                                requestMessage.TransmitMessage.HexStringData = "2" + Convert.ToString(intialValue, 16) + subPackage.Dequeue();
+                                requestMessage.TransmitMessage.HexStringData = "2" + Convert.ToString(sequenceNumber, 16) + subPackage.Dequeue();
                                 // PCAN and Vector adapters are sent to without a pause. Other
                                 // adapters get 1 ms between frames.
                                 if (_viewModel.IsPcanSelected || _viewModel.IsVectorSelected)
@@ -1006,9 +1006,9 @@ namespace priveRia.Flash
 
                             // Send last frame of package
                             requestMessage = FlashProtocol.GetTransferDataContinue(requestId, responseId);
-                            ++intialValue;
-                            if (intialValue == 16) intialValue = 0;
-                            requestMessage.TransmitMessage.HexStringData = "2" + Convert.ToString(intialValue, 16) + subPackage.Dequeue();
+                            ++sequenceNumber;
+                            if (sequenceNumber == 16) sequenceNumber = 0;
+                            requestMessage.TransmitMessage.HexStringData = "2" + Convert.ToString(sequenceNumber, 16) + subPackage.Dequeue();
 
                             // The expected reply is "0476" plus the block counter. It is not
                             // reduced modulo 256 here, unlike the counter sent in the frame.
@@ -1029,7 +1029,7 @@ namespace priveRia.Flash
 
                         // Sequence and break counters start over for each block because each block
                         // is a new ISO-TP message.
-                        intialValue = 0;
+                        sequenceNumber = 0;
                         copyCounter = 0;
                     }
                 }
@@ -1216,7 +1216,7 @@ namespace priveRia.Flash
         }
 
         private static RequesType reqType = RequesType.None;
-        private int count1 = 0;
+        private int versionFirstFrameCount = 0;
 
         private void HandleTalreTorMessage(TALRETORMessage message)
         {
@@ -1345,7 +1345,7 @@ namespace priveRia.Flash
                                             versionInfo[i1] = message.data[i1 + 4];
                                         }
                                     }
-                                    count1++;
+                                    versionFirstFrameCount++;
                                     Utils.Utils.logger.Debug($"ReadVersion FF accepted. copied={BitConverter.ToString(versionInfo)}");
                                     responseReceivedWaitHandle.Set();
                                 }
