@@ -119,16 +119,16 @@ namespace priveRia.HardwareDriver
         }
 
         //Used to check specific data.
-        public bool Equals(object obj, byte startIndex, byte dataLengthToCheck)
+        public bool Equals(object obj, byte startIndex, byte endIndex)
         {
-            // The last parameter is an end index, not a count: (0, 3) checks bytes 0, 1 and 2.
+            // The end index is exclusive: (0, 3) checks bytes 0, 1 and 2.
             TALRETORMessage obj2 = obj as TALRETORMessage;
             if (obj2.dlc != dlc)
                 return false;
             else if (obj2.id != id)
                 return false;
 
-            for (var i = startIndex; i < dataLengthToCheck; i++)
+            for (var i = startIndex; i < endIndex; i++)
             {
                 if (obj2.data[i] != data[i])
                     return false;

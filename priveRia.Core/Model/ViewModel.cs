@@ -155,8 +155,8 @@ namespace priveRia.Model
             }
 
             //MUX 16
-            var lasMuxDevice = new MuxDevice {RequestId= 0xCFFE0FC, ResponseId= 0xCFFFCE0  ,Address= 16 };
-            MuxDevices.Add(lasMuxDevice);
+            var lastMuxDevice = new MuxDevice {RequestId= 0xCFFE0FC, ResponseId= 0xCFFFCE0  ,Address= 16 };
+            MuxDevices.Add(lastMuxDevice);
 
         }
 

@@ -27,7 +27,7 @@ namespace priveRia.Utils
         /// </summary>
         public static List<string> SplitStringIntoChunks(string data, int packageSize)
         {
-            List<string> peices = new List<string>();
+            List<string> pieces = new List<string>();
 
             // For remaining data
             int dataSize = data.Length;
@@ -39,10 +39,10 @@ namespace priveRia.Utils
                     packageSize = dataSize - i;
 
                 // Get data in piece.
-                peices.Add(data.Substring(i, packageSize));
+                pieces.Add(data.Substring(i, packageSize));
 
             }
-            return peices;
+            return pieces;
         }
     }
 }
