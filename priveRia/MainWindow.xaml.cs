@@ -378,7 +378,7 @@ namespace priveRia
             // this one. Math.Max keeps a zero estimate from dividing by zero. With
             // totalCanMessages at 10000, the 2500th message reports 2499 * 100 / 10000 = 24. The
             // estimate can be lower than the real count, so the value can pass 100.
-            int reportValue = _flashHandler.TotalCanMessageCounter++ * 100 / Math.Max(1, totalCanMessages); ;
+            int reportValue = _flashHandler.TotalCanMessageCounter++ * 100 / Math.Max(1, totalCanMessages);
             if (!Dispatcher.CheckAccess())
             {
                 Dispatcher.BeginInvoke(new Action(() =>

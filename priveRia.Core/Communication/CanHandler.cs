@@ -209,8 +209,7 @@ namespace priveRia.Communication
         {
             do
             {
-                TALRETORMessage message = new TALRETORMessage();
-                queue.TryDequeue(out message);
+                queue.TryDequeue(out TALRETORMessage message);
                 ProcessTalreTorMessage(message);
             }
             while (queue.Count > 0);

@@ -136,7 +136,7 @@ namespace priveRia.File_Operation
             var data = StringToByteArray(sb.ToString());
             ushort crc_16 = NullFX.CRC.Crc16.ComputeChecksum(NullFX.CRC.Crc16Algorithm.Dnp, data);
             Console.WriteLine("Segment of bytes CRC: {0:X8}", crc_16);
-            return NullFX.CRC.Crc16.ComputeChecksum(NullFX.CRC.Crc16Algorithm.Dnp, data);
+            return crc_16;
         }
 
 
@@ -166,7 +166,7 @@ namespace priveRia.File_Operation
 
             for (int j = 0; j < message.Length; j++)
             {
-                xorOccured = ('1' == message[j]) ^ div[15] ? true : false;
+                xorOccured = ('1' == message[j]) ^ div[15];
                 div[15] = div[14];
                 div[14] = div[13];
                 div[13] = div[12] ^ xorOccured;
@@ -189,7 +189,7 @@ namespace priveRia.File_Operation
             {
                 // Reverses the register so remainder[0] holds div[15]; remainder[16] is never read
                 // below.
-                remainder[15 - i] = div[i] ? true : false;
+                remainder[15 - i] = div[i];
             }
             remainder[16] = false;
 

@@ -146,7 +146,7 @@ namespace priveRia.Model
             {
                 MuxDevice newMuxDevice = new MuxDevice()
                 {
-                    RequestId = currentMuxDevice.RequestId + ((uint)0x100 * (uint)i),// add 0x100 to id
+                    RequestId = currentMuxDevice.RequestId + (0x100 * (uint)i),// add 0x100 to id
                     ResponseId = currentMuxDevice.ResponseId + (uint)i,
                     Address = i + 1
                 };

@@ -45,7 +45,7 @@ namespace priveRia.Utils
 
                 for (int i = 0; i < message.dlc; i++)
                 {
-                    data[i] = (byte)message.data[i];
+                    data[i] = message.data[i];
                 }
 
                 return Convert.ToString(
