@@ -472,7 +472,7 @@ namespace priveRia.Flash
                     bool signatureProvided = !string.IsNullOrWhiteSpace(srecFile?.KeyString);
                     // The threshold is compared against the full raw value, including byte 3,
                     // which the displayed version does not show.
-                    if (blVersion < 251854848)
+                    if (blVersion < 0x0F030000)
                     {
                         InformProgrammingInfoEventSubscribers(timer.Elapsed, "BL version : " + parsedBlVersion);
                         if (signatureProvided)
@@ -513,7 +513,7 @@ namespace priveRia.Flash
                     InformProgrammingInfoEventSubscribers(timer.Elapsed, "Signature control started..");
                     // The signature routine runs only for the same bootloader range that required
                     // a signature above.
-                    if (blVersion >= 251854848)
+                    if (blVersion >= 0x0F030000)
                     {
                         Utils.Utils.logger.Info("Checking software signature.");
                         CheckValidSoftwareRoutine(reqId, responseId);

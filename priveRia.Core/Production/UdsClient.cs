@@ -208,7 +208,7 @@ namespace priveRia.Production
         private void HandleSingleFrame(TALRETORMessage message, Message currentMessage)
         {
             UdsStepResult result = UdsResponseMatcher.MatchSingleFrame(message, currentMessage.ResponseMessage);
-            // Unexpected frames, including negative code 120, don't end the wait, so a later frame
+            // Unexpected frames, including NRC 0x78, don't end the wait, so a later frame
             // can still complete the request.
             if (result.Status == UdsStepStatus.UnexpectedResponse) return;
 

@@ -5,7 +5,7 @@ namespace priveRia.Production
     public static class UdsResponseMatcher
     {
         /// <summary>
-        /// Success on an exact match. A 03 7F frame gives a negative response, except code 120.
+        /// Success on an exact match. A 03 7F frame gives a negative response, except NRC 0x78.
         /// Anything else, including a null input or another id, is unexpected.
         /// </summary>
         public static UdsStepResult MatchSingleFrame(TALRETORMessage received, TALRETORMessage expectedResponse)
@@ -30,8 +30,8 @@ namespace priveRia.Production
                 byte serviceId = received.data[2];
                 byte negativeResponseCode = received.data[3];
 
-                // Code 120 counts as unexpected so the caller keeps waiting instead of failing.
-                return negativeResponseCode == 120
+                // NRC 0x78 counts as unexpected so the caller keeps waiting instead of failing.
+                return negativeResponseCode == 0x78
                     ? UdsStepResult.UnexpectedResponse(received)
                     : UdsStepResult.NegativeResponse(serviceId, negativeResponseCode, received);
             }
